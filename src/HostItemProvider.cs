@@ -24,6 +24,16 @@ namespace BrivoVo.Integration
 			Dispose(false);
 		}
 
+		public unsafe System.AddIn.Contract.IContract GetHostObject(string primaryType, string primaryCookie)
+		{
+			if (comAdapter == null)
+			{
+				comAdapter = new ComObjectAdapter(TypeInfrastructureManager, (IntPtr)m_pApp);
+				sponsorProvider = comAdapter;
+			}
+			return comAdapter;
+		}
+
 		public override int GetRemoteHashCode()
 		{
 			return GetHashCode();

@@ -146,6 +146,11 @@ namespace BrivoVo.Integration
            
         }
 
+        private TypeInfrastructureManager CreateTypeInfrastructureManager()
+        {
+            return new TypeInfrastructureManager();
+        }
+
         
         private void OnUnhandledException(object sender, AddInExceptionEventArgs e)
         {
