@@ -10,7 +10,14 @@ static class Program
         IDispatch app;
         VSTAHookup hookup = VSTAHookup.GetInstance(&app);
         hookup.StartVSTA();
-        hookup.LoadAddIns();
+        try
+        {
+            hookup.LoadAddIns();
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine("LoadAddIns failed: " + e.Message);
+        }
         if (hookup.AddIns != null)
             foreach (AddIn addIn in hookup.AddIns)
                 Console.WriteLine(addIn.Name + (addIn.IsLoaded ? ": loaded" : ": not loaded"));

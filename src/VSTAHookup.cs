@@ -49,11 +49,14 @@ namespace BrivoVo.Integration
                     }
                     catch (Exception exc)
                     {
-                        // Only the last failure is kept; earlier ones reach only the trace output.
+                        // Every library is tried; the last failure is rethrown after the loop,
+                        // earlier ones reach only the trace output.
                         ex = exc;
                         System.Diagnostics.Trace.Write(ex.Message);
                     }
                 }
+                if (ex != null)
+                    throw ex;
             }
         }
 

@@ -62,7 +62,7 @@ public unsafe class HookupTests
     public void LoadAddInsListsEveryLibraryAndLoadsTheAssemblies()
     {
         VSTAHookup hookup = Hookup(typeof(Assert).Assembly.Location, "broken.dll");
-        hookup.LoadAddIns();
+        Assert.Throws<BadImageFormatException>(hookup.LoadAddIns);
         Assert.Equal(new[] { "broken.dll: False", "xunit.assert.dll: True" },
             hookup.AddIns.Select(a => a.Name + ": " + a.IsLoaded).OrderBy(s => s));
         hookup.StopVSTA();
@@ -126,7 +126,7 @@ public unsafe class HookupTests
             };
             timer.Start();
             TestAddIn.Fail = fail;
-            hookup.LoadAddIns();
+            Assert.NotNull(Record.Exception(hookup.LoadAddIns));
             TestAddIn.Fail = false;
         }
         hookup.StopVSTA();
