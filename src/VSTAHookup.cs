@@ -158,13 +158,13 @@ namespace BrivoVo.Integration
         private void OnUnhandledException(object sender, AddInExceptionEventArgs e)
         {
             System.Windows.Forms.MessageBox.Show("An add-in failed to load (unhandled exception)");
-            System.Windows.Forms.MessageBox.Show(e.Exception.Message.ToString());
+            System.Windows.Forms.MessageBox.Show(e.Exception.Message);
         }
 
         private void OnAddInException(object sender, AddInExceptionEventArgs e)
         {
             System.Windows.Forms.MessageBox.Show("An add-in failed to load (add-in exception)");
-            System.Windows.Forms.MessageBox.Show(e.Exception.Message.ToString());
+            System.Windows.Forms.MessageBox.Show(e.Exception.Message);
         }
         
         
